@@ -20,6 +20,11 @@ namespace InstallDBHelper.Stubs
         private const string ConfigurationFileArgument = "/CONFIGURATIONFILE=";
 
         /// <summary>
+        /// the configuration file setting that names the instance
+        /// </summary>
+        private const string InstanceNameSetting = "INSTANCENAME=";
+
+        /// <summary>
         /// Records the instance that the configuration file names.
         /// </summary>
         /// <param name="args">The command line arguments, such as /QS /CONFIGURATIONFILE="path".</param>
@@ -38,8 +43,8 @@ namespace InstallDBHelper.Stubs
 
             string instanceName = File.ReadAllLines(configurationFile)
                 .Select(line => line.Trim())
-                .Where(line => line.StartsWith("INSTANCENAME=", StringComparison.OrdinalIgnoreCase))
-                .Select(line => line.Substring("INSTANCENAME=".Length).Trim().Trim('"'))
+                .Where(line => line.StartsWith(InstanceNameSetting, StringComparison.OrdinalIgnoreCase))
+                .Select(line => line.Substring(InstanceNameSetting.Length).Trim().Trim('"'))
                 .FirstOrDefault();
             if (string.IsNullOrEmpty(instanceName))
             {
