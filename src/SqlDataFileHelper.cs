@@ -125,25 +125,27 @@ namespace InstallDBHelper
         /// <param name="strInstanceName">Name of the STR instance.</param>
         public static void StartSqlServerInstance(string strInstanceName)
         {
-            ServiceController sqlServiceController = new ServiceController("MSSQL$" + strInstanceName, Environment.MachineName);
-            if (sqlServiceController.Status.Equals(ServiceControllerStatus.Stopped) || sqlServiceController.Status.Equals(ServiceControllerStatus.StopPending))
+            using (ServiceController sqlServiceController = new ServiceController("MSSQL$" + strInstanceName, Environment.MachineName))
             {
-                try
+                if (sqlServiceController.Status.Equals(ServiceControllerStatus.Stopped) || sqlServiceController.Status.Equals(ServiceControllerStatus.StopPending))
                 {
-                    sqlServiceController.Start();
-                }
-                catch (Exception eStart)
-                {
-                    Utility.LogMsg(string.Format("Exception [{0}] while starting SQL service controller", eStart.Message));
-                }
+                    try
+                    {
+                        sqlServiceController.Start();
+                    }
+                    catch (Exception eStart)
+                    {
+                        Utility.LogMsg(string.Format("Exception [{0}] while starting SQL service controller", eStart.Message));
+                    }
 
-                try
-                {
-                    sqlServiceController.WaitForStatus(ServiceControllerStatus.Running, new TimeSpan(0, 0, 10));
-                }
-                catch (Exception eWaitForStatus)
-                {
-                    Utility.LogMsg(string.Format("Exception [{0}] while waiting for SQL service controller to start", eWaitForStatus.Message));
+                    try
+                    {
+                        sqlServiceController.WaitForStatus(ServiceControllerStatus.Running, new TimeSpan(0, 0, 10));
+                    }
+                    catch (Exception eWaitForStatus)
+                    {
+                        Utility.LogMsg(string.Format("Exception [{0}] while waiting for SQL service controller to start", eWaitForStatus.Message));
+                    }
                 }
             }
         }
@@ -463,7 +465,7 @@ namespace InstallDBHelper
             {
                 conn.Close();
                 Console.Out.WriteLine(exception.Message);
-                return false;
+                throw;
             }
         }
 

@@ -60,12 +60,12 @@ namespace InstallDBHelper.Tests
         }
 
         /// <summary>
-        /// IsDatabaseInstalled is false when the instance can't be reached.
+        /// IsDatabaseInstalled reports the error, not a missing database, when the instance can't be reached.
         /// </summary>
         [Fact]
-        public void IsDatabaseInstalledIsFalseWhenTheInstanceIsUnreachable()
+        public void IsDatabaseInstalledFailsWhenTheInstanceIsUnreachable()
         {
-            Assert.False(this.helper.IsDatabaseInstalled("MatchRite", "NOSUCHINSTANCE"));
+            Assert.ThrowsAny<System.Data.Common.DbException>(() => this.helper.IsDatabaseInstalled("MatchRite", "NOSUCHINSTANCE"));
         }
 
         /// <summary>
