@@ -8,7 +8,7 @@ namespace InstallDBHelper.Tests
     using Xunit;
 
     /// <summary>
-    /// Tests of the jobs of SqlDataFileHelper, as an installer calls them
+    /// Tests of SqlDataFileHelper, as an installer calls it
     /// </summary>
     public class SqlDataFileHelperTests
     {
